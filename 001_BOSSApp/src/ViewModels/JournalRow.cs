@@ -1,0 +1,14 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using BOSS.Core;
+
+namespace BOSS.App.ViewModels;
+
+public partial class JournalRow : ObservableObject
+{
+    public required string Code { get; init; }
+    /// <summary>
+    /// Observable so that checkbox bindings and listeners see selection changes; Code is fixed at
+    /// creation.
+    /// </summary>
+    [ObservableProperty] private bool _selected;
+}

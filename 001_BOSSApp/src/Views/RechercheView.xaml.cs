@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace BOSS.App.Views;
+
+/// <summary>
+/// Logique d'interaction pour RechercheView.xaml
+/// </summary>
+public partial class RechercheView : UserControl
+{
+    public RechercheView()
+    {
+        // InitializeComponent loads the XAML layout; without it bindings and elements never exist.
+        InitializeComponent();
+    }
+}
