@@ -74,7 +74,7 @@ public sealed partial class BackupService
     }
 
     /// <summary>Pourcentage d'un message STATS du serveur (« 10 percent processed. »).</summary>
-    internal static int? ParsePercent(string message)
+    public static int? ParsePercent(string message)
     {
         var m = PercentRegex().Match(message);
         return m.Success ? int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : null;

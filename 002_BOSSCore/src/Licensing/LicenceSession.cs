@@ -1,0 +1,38 @@
+namespace BOSS.Core.Licensing;
+
+/// <summary>
+/// Session de licence du processus : les droits confirmés par le serveur à la connexion, et le
+/// signalement de vie périodique qui maintient la session ouverte côté serveur.
+/// </summary>
+public sealed class LicenceSession
+{
+    public static LicenceSession Current { get; } = new();
+
+    /// <summary>Période du signalement de vie.</summary>
+    private static readonly TimeSpan PeriodeSignal = TimeSpan.FromMinutes(5);
+
+    private ResultatConnexion? _resultat;
+    private Timer? _signal;
+
+    private LicenceSession()
+    {
+    }
+
+    /// <summary>Retient les droits d'une connexion réussie.</summary>
+    public void Definir(ResultatConnexion resultat) => _resultat = resultat;
+
+    /// <summary>
+    /// Signale périodiquement la vie de la session enregistrée ; sans id de session (compte non
+    /// nominatif), il n'y a rien à signaler.
+    /// </summary>
+    public void DemarrerSignalDeVie(LicenceClient client)
+    {
+        _signal?.Dispose();
+        _signal = null;
+        if (_resultat?.SessionCompteId is not { Length: > 0 } id) return;
+        _signal = new Timer(_ => _ = client.SignalerVieAsync(id), null, PeriodeSignal, PeriodeSignal);
+    }
+
+    /// <summary>Faux tant qu'aucune connexion n'a défini de droits.</summary>
+    public bool APermission(string optionCode) => _resultat?.APermission(optionCode) == true;
+}

@@ -1,0 +1,54 @@
+using BOSS.Core.Data;
+using BOSS.Core.Models;
+
+namespace BOSS.Core.Services;
+
+/// <summary>
+/// Déconnexion des sessions Sage d'une base : les lignes de la session dans cbUserSession et ses
+/// verrous sont effacés ; une fermeture forcée met aussi fin à la session SQL quand l'appelant est
+/// administrateur du serveur.
+/// </summary>
+public sealed class UserSessionService
+{
+    private readonly SqlExecutor _sql;
+    private readonly LockService _locks;
+
+    public UserSessionService(SqlExecutor sql)
+    {
+        _sql = sql;
+        _locks = new LockService(sql);
+    }
+
+    public Task<List<UserSession>> ListAsync(SageDatabase db, CancellationToken ct = default) =>
+        _locks.ListSessionsAsync(db, ct);
+
+    /// <summary>Sessions orphelines : leur session SQL n'existe plus.</summary>
+    public async Task DisconnectGhostsAsync(SageDatabase db, bool isSysAdmin, CancellationToken ct = default)
+    {
+        foreach (var s in (await ListAsync(db, ct).ConfigureAwait(false)).Where(s => !s.IsAlive))
+            await EndAsync(db, s, false, isSysAdmin, ct).ConfigureAwait(false);
+    }
+
+    public async Task DisconnectSelectedAsync(SageDatabase db, List<UserSession> sessions, bool isSysAdmin, CancellationToken ct = default)
+    {
+        foreach (var s in sessions)
+            await EndAsync(db, s, s.ForceClose, isSysAdmin, ct).ConfigureAwait(false);
+    }
+
+    public async Task DisconnectAllAsync(SageDatabase db, bool isSysAdmin, CancellationToken ct = default)
+    {
+        foreach (var s in await ListAsync(db, ct).ConfigureAwait(false))
+            await EndAsync(db, s, true, isSysAdmin, ct).ConfigureAwait(false);
+    }
+
+    private async Task EndAsync(SageDatabase db, UserSession s, bool force, bool isSysAdmin, CancellationToken ct)
+    {
+        if (force && isSysAdmin && s.IsAlive)
+            await _sql.ExecuteAsync("master",
+                "DECLARE @k nvarchar(40) = N'KILL ' + CAST(@s AS nvarchar(12)); EXEC (@k);",
+                [SqlExecutor.P("@s", s.CbSession)], ct).ConfigureAwait(false);
+        await _locks.PurgeSessionLocksAsync(db, s.CbSession, ct).ConfigureAwait(false);
+        await _sql.ExecuteAsync(db.Name, $"DELETE FROM [{db.Schema.Replace("]", "]]")}].cbUserSession WHERE cbSession = @s",
+            [SqlExecutor.P("@s", s.CbSession)], ct).ConfigureAwait(false);
+    }
+}
