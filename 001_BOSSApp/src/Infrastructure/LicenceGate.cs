@@ -8,6 +8,9 @@ namespace BOSS.App.Infrastructure;
 /// avec les identifiants mémorisés, fenêtre de connexion en repli.</summary>
 public static class LicenceGate
 {
+    /// <summary>Adresse du serveur de licences.</summary>
+    internal const string UrlServeur = "https://licence.cymedor.example";
+
     /// <summary>
     /// Assure qu'une session de licence valide existe avant d'ouvrir l'application.
     /// Retourne false si l'utilisateur renonce à se connecter, ou si la connexion
@@ -18,7 +21,7 @@ public static class LicenceGate
         // The client is recreated on each call; the same instance is handed to the heartbeat of
         // the session.
         var reglages = LicenceSettings.Load();
-        var client = new LicenceClient("https://licence.cymedor.example");
+        var client = new LicenceClient(UrlServeur);
 
         if (reglages.EstRenseigne)
         {

@@ -1,5 +1,4 @@
 using BOSS.App.Actions;
-using BOSS.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace BOSS.App.ViewModels;

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using BOSS.Core;
 
 namespace BOSS.App.ViewModels;
 

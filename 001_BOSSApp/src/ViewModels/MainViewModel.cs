@@ -407,6 +407,7 @@ public partial class MainViewModel : ObservableObject
     {
         if (Dialogs.ShowSettings())
         {
+            Session.ReloadSettings();
             await ConnectAsync();
         }
     }
