@@ -209,10 +209,3 @@ public partial class RenommerAnalytiqueViewModel : ViewModelBase
         }
     }
 }
-
-/// <summary>Ligne de renommage (ancien code → nouveau code).</summary>
-public partial class RenameRowVM : ObservableObject
-{
-    [ObservableProperty] private string _old = "";
-    [ObservableProperty] private string _new = "";
-}
