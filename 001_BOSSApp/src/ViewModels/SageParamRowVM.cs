@@ -132,25 +132,25 @@ public partial class SageParamRowVM : ObservableObject
     }
 
     /// <summary>Vrai si la valeur est choisie dans une source de recherche.</summary>
-    public bool IsLookup => Param.Lookup != LookupSource.None;
+    public bool IsLookup => Param.Lookup != SageLookupSource.None;
 
     /// <summary>Vrai si c'est un texte libre (et non une recherche).</summary>
     public bool IsText => Param.Kind == SageParamKind.Text && !IsLookup;
 
     /// <summary>Vrai si c'est un fichier choisi dans l'Explorateur.</summary>
-    public bool IsFile => Param.Kind == SageParamKind.File;
+    public bool IsFile => Param.Kind == SageParamKind.FilePath;
 
     /// <summary>Vrai si c'est une date.</summary>
     public bool IsDate => Param.Kind == SageParamKind.Date;
 
     /// <summary>Vrai si c'est un nombre.</summary>
-    public bool IsNumber => Param.Kind is SageParamKind.Exercise or SageParamKind.Period;
+    public bool IsNumber => Param.Kind is SageParamKind.Integer or SageParamKind.Decimal;
 
     /// <summary>Vrai si c'est une liste de libellés bornée.</summary>
     public bool IsEnum => Param.Kind == SageParamKind.Enum;
 
     /// <summary>Vrai si c'est une case à cocher.</summary>
-    public bool IsBool => Param.Kind == SageParamKind.Bool;
+    public bool IsBool => Param.Kind == SageParamKind.Boolean;
 
     /// <summary>Libellés affichés par la liste déroulante d'un paramètre énuméré.</summary>
     public IReadOnlyList<SageEnumChoice> Choices => Param.Choices;
