@@ -95,7 +95,7 @@ namespace BOSS.App.ViewModels
                     JOIN sys.schemas s  ON t.schema_id = s.schema_id
                     WHERE s.name = @s
                     ORDER BY t.name, c.column_id
-                    """, BOSS.Core.Data.SqlExecutor.P("@s", _db.Schema));
+                    """, new[] { BOSS.Core.Data.SqlExecutor.P("@s", _db.Schema) });
 
                 // The set merges column names shared by several tables, ignoring case.
                 var all = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);

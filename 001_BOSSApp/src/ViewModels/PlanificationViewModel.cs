@@ -55,11 +55,11 @@ public class PlanRowVM : ObservableObject
 
     // Types de bases concernées par le plan
     public bool HasSage100 { get => Has(SageDatabaseType.Sage100); set => Set(SageDatabaseType.Sage100, value); }
-    public bool HasArchive100 { get => Has(SageDatabaseType.Archive100); set => Set(SageDatabaseType.Archive100, value); }
+    public bool HasArchive100 { get => Has(SageDatabaseType.ArchiveSage100); set => Set(SageDatabaseType.ArchiveSage100, value); }
     public bool HasPaie { get => Has(SageDatabaseType.Paie); set => Set(SageDatabaseType.Paie, value); }
     public bool HasArchivePaie { get => Has(SageDatabaseType.ArchivePaie); set => Set(SageDatabaseType.ArchivePaie, value); }
-    public bool HasBI { get => Has(SageDatabaseType.BI); set => Set(SageDatabaseType.BI, value); }
-    public bool HasGP { get => Has(SageDatabaseType.GestionParametrable); set => Set(SageDatabaseType.GestionParametrable, value); }
+    public bool HasBI { get => Has(SageDatabaseType.BiReporting); set => Set(SageDatabaseType.BiReporting, value); }
+    public bool HasGP { get => Has(SageDatabaseType.GestionProduction); set => Set(SageDatabaseType.GestionProduction, value); }
     public bool HasAutre { get => Has(SageDatabaseType.Autre); set => Set(SageDatabaseType.Autre, value); }
     public bool Has1000 { get => Has(SageDatabaseType.Sage1000); set => Set(SageDatabaseType.Sage1000, value); }
     /// <summary>
