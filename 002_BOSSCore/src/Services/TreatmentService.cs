@@ -19,10 +19,9 @@ public sealed class TreatmentService
     private static string Bracket(string name) => "[" + name.Replace("]", "]]") + "]";
 
     /// <summary>Charge les codes dans la table temporaire #k de la connexion, pour un traitement ensembliste.</summary>
-    private static async Task FillKeysAsync(SqlConnection cn, SqlTransaction tx, IEnumerable<string> keys, CancellationToken ct)
+    private async Task FillKeysAsync(SqlConnection cn, SqlTransaction tx, IEnumerable<string> keys, CancellationToken ct)
     {
-        await using (var create = new SqlCommand("CREATE TABLE #k (k nvarchar(100) COLLATE DATABASE_DEFAULT PRIMARY KEY)", cn, tx))
-            await create.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+        await _sql.ExecuteAsync(cn, "CREATE TABLE #k (k nvarchar(100) COLLATE DATABASE_DEFAULT PRIMARY KEY)", null, tx, ct).ConfigureAwait(false);
         var table = new DataTable();
         table.Columns.Add("k", typeof(string));
         foreach (var k in keys.Select(k => k.Trim()).Where(k => k.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase))
