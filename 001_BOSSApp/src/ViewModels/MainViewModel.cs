@@ -289,6 +289,7 @@ public partial class MainViewModel : ObservableObject
             Current = new PlaceholderViewModel("BOSS", $"Base « {db.CompanyName} » sélectionnée. Choisissez une opération dans les menus.", "accueil");
         }
         Session.Settings.LastBase = name;
+        Session.Settings.Save();
         TypeLabel = "Analyse…";
         try
         {
