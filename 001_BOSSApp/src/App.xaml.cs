@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Media;
 using BOSS.App.Infrastructure;
 using BOSS.App.ViewModels;
+using BOSS.Core.Licensing;
 using BOSS.Core.Services;
 
 namespace BOSS.App;
@@ -44,6 +45,13 @@ public partial class App : Application
         await vm.StartAsync();
         if (string.Equals(arg, RecetteArg, StringComparison.OrdinalIgnoreCase))
             await vm.SmokeNavigateAsync();
+    }
+
+    /// <summary>La session de licence est libérée à la fermeture, pour qu'un autre poste puisse l'ouvrir.</summary>
+    protected override void OnExit(ExitEventArgs e)
+    {
+        Task.Run(() => LicenceSession.Current.LibererAsync()).Wait(TimeSpan.FromSeconds(5));
+        base.OnExit(e);
     }
 
     /// <summary>Modes sans interface ; 0 = réussite.</summary>

@@ -12,6 +12,7 @@ public sealed class LicenceSession
     private static readonly TimeSpan PeriodeSignal = TimeSpan.FromMinutes(5);
 
     private ResultatConnexion? _resultat;
+    private LicenceClient? _client;
     private Timer? _signal;
 
     private LicenceSession()
@@ -29,8 +30,18 @@ public sealed class LicenceSession
     {
         _signal?.Dispose();
         _signal = null;
+        _client = client;
         if (_resultat?.SessionCompteId is not { Length: > 0 } id) return;
         _signal = new Timer(_ => _ = client.SignalerVieAsync(id), null, PeriodeSignal, PeriodeSignal);
+    }
+
+    /// <summary>Fermeture normale : le signalement s'arrête et la session est libérée sur le serveur.</summary>
+    public async Task LibererAsync()
+    {
+        _signal?.Dispose();
+        _signal = null;
+        if (_client is { } client && _resultat?.SessionCompteId is { Length: > 0 } id)
+            await client.LibererSessionAsync(id);
     }
 
     /// <summary>Faux tant qu'aucune connexion n'a défini de droits.</summary>
