@@ -28,7 +28,7 @@ public sealed partial class GestionUtilisateursViewModel : ViewModelBase
         Title = "Gestion des utilisateurs Sage";
         Subtitle = $"Base {db.Name} • utilisateurs par application (lecture seule)";
         UsersView = CollectionViewSource.GetDefaultView(Users);
-        UsersView.Filter = o => o is SageUser u && Filters.Any(f => f.Module == u.Application && f.Include);
+        UsersView.Filter = o => o is SageUser u && Filters.Any(f => f.Name == u.Application && f.Include);
         foreach (var (module, name) in UserAdminService.Applications)
         {
             var filter = new AppFilter { Module = module, Name = name };
@@ -50,8 +50,8 @@ public sealed partial class GestionUtilisateursViewModel : ViewModelBase
             {
                 f.Available = available.Contains(f.Module);
                 f.Include = f.Available;
-                f.Total = users.Count(u => u.Application == f.Module);
-                f.Active = users.Count(u => u.Application == f.Module && !u.Disabled);
+                f.Total = users.Count(u => u.Application == f.Name);
+                f.Active = users.Count(u => u.Application == f.Name && !u.Disabled);
             }
             UsersView.Refresh();
         }

@@ -38,15 +38,16 @@ public sealed class UserAdminService
         return list;
     }
 
-    /// <summary>Utilisateurs de chaque module présent ; <see cref="SageUser.Application"/> porte le module.</summary>
+    /// <summary>Utilisateurs de chaque module présent ; <see cref="SageUser.Application"/> porte le libellé de l'application.</summary>
     public async Task<List<SageUser>> ListUsersAsync(SageDatabase db, CancellationToken ct = default)
     {
         var users = new List<SageUser>();
-        foreach (var module in await AvailableModulesAsync(db, ct).ConfigureAwait(false))
+        var available = await AvailableModulesAsync(db, ct).ConfigureAwait(false);
+        foreach (var (module, name) in Applications.Where(a => available.Contains(a.Module)))
         {
             var dt = await _sql.QueryAsync(db.Name, $"SELECT * FROM {Table(db, module)} ORDER BY PROT_User", null, ct).ConfigureAwait(false);
             foreach (DataRow r in dt.Rows)
-                users.Add(ToUser(module, r));
+                users.Add(ToUser(name, r));
         }
         return users;
     }
@@ -55,14 +56,14 @@ public sealed class UserAdminService
     /// Une colonne absente de la version de Sage donne la valeur par défaut. PROT_Right : 0
     /// administrateur, 1 utilisateur, au-delà invité ; PROT_PwdStatus à 1 : compte désactivé.
     /// </summary>
-    private static SageUser ToUser(string module, DataRow r)
+    private static SageUser ToUser(string application, DataRow r)
     {
         object? Col(string name) => r.Table.Columns.Contains(name) && r[name] != DBNull.Value ? r[name] : null;
         int right = Convert.ToInt32(Col("PROT_Right") ?? 1);
         bool admin = right == 0 || Convert.ToInt32(Col("PROT_Administrator") ?? 0) == 1;
         return new SageUser
         {
-            Application = module,
+            Application = application,
             UserName = Col("PROT_User")?.ToString()?.Trim() ?? "",
             Description = Col("PROT_Description")?.ToString()?.Trim() ?? "",
             Email = Col("PROT_EMail")?.ToString()?.Trim() ?? "",
