@@ -12,7 +12,7 @@ public sealed class SageBatchActions
 
     public bool IsRunning => _run != null;
 
-    public static void CopyCommand(SageCommandLine line) => Clipboard.SetText(line.FullLine);
+    public static void CopyCommand(string commandLine) => Clipboard.SetText(commandLine);
 
     /// <summary>Enregistre le script .cmd de la tâche ; rend son chemin, ou null si l'utilisateur annule.</summary>
     public static string? ExportCmd(SageBatch batch, SageBatchDefinition def, SageLinkFiles files)

@@ -325,7 +325,7 @@ public sealed partial class TachesSageViewModel : ViewModelBase
     private bool IsValid() => HasCommand() && Errors.Count == 0;
 
     [RelayCommand(CanExecute = nameof(HasCommand))]
-    private void Copy() => SageBatchActions.CopyCommand(SageCommandBuilder.Build(Model!, SelectedDefinition!, LinkFiles));
+    private void Copy() => SageBatchActions.CopyCommand(CommandText);
 
     [RelayCommand(CanExecute = nameof(IsValid))]
     private void Export()
