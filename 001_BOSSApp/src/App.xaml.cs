@@ -58,7 +58,10 @@ public partial class App : Application
     private static async Task<int> RunCommandLineAsync(string arg)
     {
         if (!await LicenceGate.EnsureAsync(false)) return 2;
-        if (arg.StartsWith(BatchSageArg, StringComparison.OrdinalIgnoreCase))
+        bool batchSage = arg.StartsWith(BatchSageArg, StringComparison.OrdinalIgnoreCase);
+        // Chaque mode demande l'option de licence de son menu.
+        if (!LicenceSession.Current.APermission(batchSage ? "TACHES_SAGE" : "PLANIFICATION_SAUVEGARDES")) return 2;
+        if (batchSage)
             return await RunBatchSageAsync(arg[BatchSageArg.Length..].Trim('"'));
         try
         {
@@ -67,7 +70,7 @@ public partial class App : Application
             if (!session.IsConnected) return 1;
             var runner = new PlanRunner(session.Server, session.Backup, session.Maintenance);
             if (arg.StartsWith(PlanArg, StringComparison.OrdinalIgnoreCase))
-                await runner.RunByNameAsync(arg[PlanArg.Length..].Trim('"'));
+                return await runner.RunByNameAsync(arg[PlanArg.Length..].Trim('"')) ? 0 : 1;
             else
                 await runner.RunAllAsync(PlanStore.Load());
             return 0;

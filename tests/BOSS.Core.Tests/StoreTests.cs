@@ -1,3 +1,4 @@
+using BOSS.Core.Data;
 using BOSS.Core.Models;
 using BOSS.Core.Services;
 
@@ -45,5 +46,14 @@ public class StoreTests
         Assert.Equal([SageDatabaseType.Sage100, SageDatabaseType.Paie], loaded.Types);
         Assert.Equal((@"D:\Sauv", true, 7, "TEST", "22:00"),
             (loaded.BackupFolder, loaded.Compress, loaded.RetentionDays, loaded.IgnoredDatabases[0], loaded.ScheduledTime));
+    }
+
+    [Fact]
+    public async Task RunByNameAsync_reports_an_unknown_plan_as_not_run()
+    {
+        var sql = new SqlExecutor(new ConnectionStringFactory(new ConnectionConfig()));
+        var maintenance = new MaintenanceService(sql);
+        var runner = new PlanRunner(new SageServer(sql), new BackupService(sql, maintenance), maintenance);
+        Assert.False(await runner.RunByNameAsync("plan absent"));
     }
 }

@@ -38,9 +38,11 @@ public static class LicenceGate
                 var rejeu = new LoginWindow(reglages.Email, motDePasse);
                 if (rejeu.ShowDialog() == true && rejeu.Resultat != null)
                 {
-                    // The lock is lifted and saved only after a successful interactive login.
-                    reglages.Verrouille = false;
-                    reglages.Save();
+                    // The lock is lifted and saved only after a successful interactive login, on
+                    // what the dialog has just saved.
+                    var saisis = LicenceSettings.Load();
+                    saisis.Verrouille = false;
+                    saisis.Save();
                     LicenceSession.Current.Definir(rejeu.Resultat);
                     LicenceSession.Current.DemarrerSignalDeVie(client);
                     return true;

@@ -225,6 +225,14 @@ public partial class MainViewModel : ObservableObject
     // Vérificateur automatique de recette : enchaîne les vues (chargements) sans interaction.
     public async Task SmokeNavigateAsync()
     {
+        // La recette n'ouvre que ce que la licence accorde : toutes les options de ses écrans.
+        if (!(PeutMigrationsSauvegarde && PeutMigrationsRestauration && PeutMigrationsBaseVierge && PeutPlanificationSauvegardes
+              && PeutTachesSage && PeutTiersRecodification && PeutTiersSommeil && PeutComptesReaffectation && PeutTiersModelesReglement
+              && PeutGestionUtilisateurs && PeutDeconnexionUtilisateurs && PeutVerrousGestion && PeutAnalytiqueRecodification
+              && PeutAnalytiqueSommeil && PeutRequeteur && PeutRecherche && PeutMigrationsRaccourcis))
+        {
+            return;
+        }
         string[] targets = { "sauvegardes", "restaurations", "creerfichierssage", "planification", "tachessage",
             "renommer|F_COMPTET", "sommeil|F_COMPTET", "reaffectation", "modelereglement",
             "gestionutilisateurs", "deconnecter", "verrous",

@@ -91,14 +91,15 @@ public sealed class PlanRunner
             await RunAsync(plan, log, ct).ConfigureAwait(false);
     }
 
-    /// <summary>Exécute le plan nommé depuis <c>plans.json</c>.</summary>
-    public async Task RunByNameAsync(string name, IProgress<string>? log = null, CancellationToken ct = default)
+    /// <summary>Exécute le plan nommé depuis <c>plans.json</c> ; faux s'il est introuvable.</summary>
+    public async Task<bool> RunByNameAsync(string name, IProgress<string>? log = null, CancellationToken ct = default)
     {
         // Name lookup is case-insensitive and takes the first match when several plans share a
         // name.
         var plan = PlanStore.Load().FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
-        if (plan is null) { log?.Report($"Plan « {name} » introuvable."); return; }
+        if (plan is null) { log?.Report($"Plan « {name} » introuvable."); return false; }
         await RunAsync(plan, log, ct).ConfigureAwait(false);
+        return true;
     }
 }
 
