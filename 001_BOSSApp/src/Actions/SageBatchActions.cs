@@ -19,7 +19,10 @@ public sealed class SageBatchActions
     {
         var path = Dialogs.SaveFile("Script de commandes (*.cmd)|*.cmd", "cmd", "Exporter la tâche en .cmd");
         if (path == null) return null;
-        File.WriteAllText(path, SageCommandBuilder.BuildCmdFile(batch, def, files), System.Text.Encoding.Default);
+        // cmd.exe lit un .cmd dans la page de code OEM de la console (850 en français), pas en UTF-8.
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        var oem = System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+        File.WriteAllText(path, SageCommandBuilder.BuildCmdFile(batch, def, files), oem);
         return path;
     }
 

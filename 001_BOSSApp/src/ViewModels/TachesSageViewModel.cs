@@ -146,7 +146,7 @@ public sealed partial class TachesSageViewModel : ViewModelBase
         m.DefinitionKey = value.Key;
         m.Values.Clear();
         SelectedBatch!.RefreshSummary();
-        _ = LoadParamsAsync();
+        _ = LoadParamsAsync(save: true);
     }
 
     /// <summary>Appelé quand la saisie de la base est terminée : raccourcis, listes et options relus.</summary>
@@ -162,7 +162,7 @@ public sealed partial class TachesSageViewModel : ViewModelBase
         Model is { } m ? Session.Server.Databases.FirstOrDefault(d => string.Equals(d.Name, m.Database, StringComparison.OrdinalIgnoreCase)) : null;
 
     /// <summary>Une ligne par paramètre, valeurs reprises de la tâche ; options de société et listes lues dans la base.</summary>
-    private async Task LoadParamsAsync()
+    private async Task LoadParamsAsync(bool save = false)
     {
         Params.Clear();
         if (Model is not { } m || SelectedDefinition is not { } def) { Rebuild(); return; }
@@ -173,11 +173,11 @@ public sealed partial class TachesSageViewModel : ViewModelBase
             row = new SageParamRowVM(p, m.Values.TryGetValue(p.Name, out var v) ? v : p.DefaultValue ?? "", () => ParamChanged(row));
             Params.Add(row);
         }
-        ParamChanged(null, save: false);
+        ParamChanged(null, save);
         if (SelectedDatabase is not { } db) return;
         foreach (var p in def.Parameters.Where(p => p.RequiresCompanyOption != SageCompanyOption.None))
             if (!await _lookup.IsCompanyOptionEnabledAsync(db, p.RequiresCompanyOption)) _optionOff.Add(p.Name);
-        ParamChanged(null, save: false);
+        ParamChanged(null, save);
         await LoadSuggestionsAsync(db);
     }
 
@@ -225,6 +225,7 @@ public sealed partial class TachesSageViewModel : ViewModelBase
             else m.Values.Remove(row.Param.Name);
         }
         if (save) Changed();
+        else Rebuild();
         if (SelectedDatabase is { } db)
         {
             if (transfert != m.Values.GetValueOrDefault("Transfert"))

@@ -10,8 +10,14 @@ namespace BOSS.App.Views
 
         /// <summary>
         /// A DataContext other than TachesSageViewModel makes this a silent no-op, so database
-        /// edits are then not reported.
+        /// edits are then not reported. A base picked in the list is raised before the ComboBox
+        /// text follows, so the picked one is handed over first.
         /// </summary>
-        private void Database_Changed(object sender, RoutedEventArgs e) => (DataContext as TachesSageViewModel)?.OnDatabaseEdited();
+        private void Database_Changed(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is not TachesSageViewModel vm) return;
+            if (e is SelectionChangedEventArgs { AddedItems.Count: > 0 } s && s.AddedItems[0] is string picked) vm.Database = picked;
+            vm.OnDatabaseEdited();
+        }
     }
 }
