@@ -19,8 +19,12 @@ public sealed class UserSessionService
         _locks = new LockService(sql);
     }
 
-    public Task<List<UserSession>> ListAsync(SageDatabase db, CancellationToken ct = default) =>
-        _locks.ListSessionsAsync(db, ct);
+    /// <summary>Sessions d'une base Sage 100 ou Archive 100 ; les autres bases n'en ont pas.</summary>
+    public async Task<List<UserSession>> ListAsync(SageDatabase db, CancellationToken ct = default)
+    {
+        var c = await db.GetClassificationAsync(ct).ConfigureAwait(false);
+        return c.Sage100 || c.ArchiveSage100 ? await _locks.ListSessionsAsync(db, ct).ConfigureAwait(false) : [];
+    }
 
     /// <summary>Sessions orphelines : leur session SQL n'existe plus.</summary>
     public async Task DisconnectGhostsAsync(SageDatabase db, bool isSysAdmin, CancellationToken ct = default)
@@ -37,7 +41,8 @@ public sealed class UserSessionService
 
     public async Task DisconnectAllAsync(SageDatabase db, bool isSysAdmin, CancellationToken ct = default)
     {
-        foreach (var s in await ListAsync(db, ct).ConfigureAwait(false))
+        // A session has one row per CB_Type: it is ended once.
+        foreach (var s in (await ListAsync(db, ct).ConfigureAwait(false)).DistinctBy(s => s.CbSession))
             await EndAsync(db, s, true, isSysAdmin, ct).ConfigureAwait(false);
     }
 
