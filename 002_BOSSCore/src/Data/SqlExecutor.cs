@@ -33,6 +33,13 @@ public sealed class SqlExecutor
         return cn;
     }
 
+    /// <summary>Closes this program's idle pooled connections to a database, which would keep it in use.</summary>
+    public void ClearPool(string database)
+    {
+        using var cn = new SqlConnection(_factory.Build(database));
+        SqlConnection.ClearPool(cn);
+    }
+
     private SqlCommand CreateCommand(SqlConnection cn, string sql, SqlParameter[]? parameters, SqlTransaction? tx, int? commandTimeoutSeconds = null)
     {
         // An explicit timeout wins; otherwise the configured value is used, and 0 means no limit.

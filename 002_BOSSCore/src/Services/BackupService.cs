@@ -83,16 +83,28 @@ public sealed partial class BackupService
     [GeneratedRegex(@"(\d+)\s+(percent|pour cent)", RegexOptions.IgnoreCase)]
     private static partial Regex PercentRegex();
 
-    /// <summary>Exécute une commande BACKUP/RESTORE en remontant l'avancement des messages STATS.</summary>
+    /// <summary>
+    /// Exécute une commande BACKUP/RESTORE en remontant l'avancement de chaque message STATS dès
+    /// qu'il arrive ; une erreur du serveur fait toujours échouer la commande.
+    /// </summary>
     internal static async Task ExecuteWithStatsAsync(SqlExecutor sql, string commandText, SqlParameter[] parameters,
         IProgress<int>? progress, CancellationToken ct)
     {
         await using var cn = await sql.OpenAsync("master", ct).ConfigureAwait(false);
+        // Without this flag, the messages arrive all together when the command ends; with it, errors
+        // of severity 11 to 16 arrive here too instead of being thrown.
+        cn.FireInfoMessageEventOnUserErrors = true;
+        var errors = new List<string>();
         cn.InfoMessage += (_, e) =>
         {
-            if (ParsePercent(e.Message) is { } p) progress?.Report(p);
+            foreach (SqlError m in e.Errors)
+            {
+                if (m.Class > 10) errors.Add(m.Message);
+                else if (ParsePercent(m.Message) is { } p) progress?.Report(p);
+            }
         };
         await sql.ExecuteAsync(cn, commandText, parameters, null, ct, 0).ConfigureAwait(false);
+        if (errors.Count > 0) throw new InvalidOperationException(string.Join(Environment.NewLine, errors));
     }
 
     /// <summary>Sauvegarde une base ; rend le chemin du fichier produit (.bak ou .7z).</summary>

@@ -290,10 +290,13 @@ public sealed class MaintenanceService
     public async Task OterVerrousAsync(SageDatabase db, CancellationToken ct = default) =>
         await _sql.ExecuteAsync(db.Name, "DBCC CBSQLXP(FREE)", null, ct).ConfigureAwait(false);
 
-    /// <summary>Détache une base du serveur.</summary>
-    public async Task DetachAsync(string dbName, CancellationToken ct = default) =>
+    /// <summary>Détache une base du serveur, une fois fermées les connexions de BOSS qui l'occupent.</summary>
+    public async Task DetachAsync(string dbName, CancellationToken ct = default)
+    {
+        _sql.ClearPool(dbName);
         await _sql.ExecuteAsync("master", "EXEC master.dbo.sp_detach_db @dbname=@n",
             [SqlExecutor.P("@n", dbName)], ct).ConfigureAwait(false);
+    }
 
     /// <summary>Indique si le processus tourne avec un jeton d'administrateur élevé.</summary>
     public static bool EstEleve()

@@ -29,21 +29,21 @@ public sealed partial class RestoreService
     /// <summary>
     /// Renomme une base : mono-utilisateur (sessions coupées), renommage du catalogue, retour en
     /// multi-utilisateur, noms logiques et répertoire FILESTREAM alignés, liens cbSysLink mis à
-    /// jour. Rend le nom désormais porté par la base.
+    /// jour. Rend le nom désormais porté par la base. Les trois instructions forment un seul lot, pour
+    /// qu'aucune autre session ne prenne la place unique entre elles.
     /// </summary>
     public async Task<string> RenameDatabaseAsync(string current, string wanted, CancellationToken ct = default)
     {
-        await _sql.ExecuteAsync("master", $"ALTER DATABASE {Bracket(current)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE", null, ct).ConfigureAwait(false);
-        string name = current;
-        try
-        {
-            await _sql.ExecuteAsync("master", $"ALTER DATABASE {Bracket(current)} MODIFY NAME = {Bracket(wanted)}", null, ct).ConfigureAwait(false);
-            name = wanted;
-        }
-        finally
-        {
-            await _sql.ExecuteAsync("master", $"ALTER DATABASE {Bracket(name)} SET MULTI_USER", null, ct).ConfigureAwait(false);
-        }
+        _sql.ClearPool(current);
+        await _sql.ExecuteAsync("master", $@"ALTER DATABASE {Bracket(current)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
+            BEGIN TRY
+                ALTER DATABASE {Bracket(current)} MODIFY NAME = {Bracket(wanted)};
+            END TRY
+            BEGIN CATCH
+                ALTER DATABASE {Bracket(current)} SET MULTI_USER;
+                THROW;
+            END CATCH;
+            ALTER DATABASE {Bracket(wanted)} SET MULTI_USER;", null, ct).ConfigureAwait(false);
         await AlignAsync(current, wanted, ct).ConfigureAwait(false);
         return wanted;
     }
@@ -131,7 +131,7 @@ public sealed partial class RestoreService
         var header = await _sql.QueryAsync("master", "RESTORE HEADERONLY FROM DISK = @f", [SqlExecutor.P("@f", bak)], ct).ConfigureAwait(false);
         string original = header.Rows.Count > 0 ? header.Rows[0]["DatabaseName"]?.ToString() ?? name : name;
 
-        var parameters = new List<Microsoft.Data.SqlClient.SqlParameter> { SqlExecutor.P("@file", bak) };
+        var parameters = new List<Microsoft.Data.SqlClient.SqlParameter> { SqlExecutor.P("@file", bak), SqlExecutor.P("@db", name) };
         var with = new List<string> { "REPLACE", "STATS = 5" };
         if (!options.IdenticalPaths)
         {
@@ -143,8 +143,12 @@ public sealed partial class RestoreService
                 parameters.Add(SqlExecutor.P($"@p{i}", moves[i].Target));
             }
         }
+        // Une base existante du même nom est remplacée : les connexions de BOSS sont fermées et les
+        // autres sessions coupées, dans le lot de la restauration.
+        _sql.ClearPool(name);
         await BackupService.ExecuteWithStatsAsync(_sql,
-            $"RESTORE DATABASE {Bracket(name)} FROM DISK = @file WITH {string.Join(", ", with)}", [.. parameters], progress, ct).ConfigureAwait(false);
+            $@"IF DB_ID(@db) IS NOT NULL ALTER DATABASE {Bracket(name)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
+               RESTORE DATABASE {Bracket(name)} FROM DISK = @file WITH {string.Join(", ", with)}", [.. parameters], progress, ct).ConfigureAwait(false);
         progress?.Report(100);
 
         var db = new SageDatabase(_sql, name, name, "dbo");
