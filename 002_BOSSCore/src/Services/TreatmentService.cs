@@ -131,27 +131,35 @@ public sealed class TreatmentService
 
     /// <summary>
     /// Reporte CG_Num et CG_NumCont de chaque ancien compte vers le nouveau, pour les écritures
-    /// datées dans la période ; les deux comptes doivent exister. Rend les lignes modifiées.
+    /// datées dans la période ; les deux comptes doivent exister. Les couples sont appliqués ensemble
+    /// (#map) : une chaîne ou un échange donne à chaque écriture le compte de son propre couple. Rend
+    /// le nombre d'écritures modifiées.
     /// </summary>
     public Task<int> ReassignAccountsAsync(SageDatabase db, List<(string Old, string New)> pairs, DateTime debut, DateTime fin,
         CancellationToken ct = default) =>
         InTransactionAsync(db, async (cn, tx) =>
         {
             string s = Bracket(db.Schema);
-            int n = 0;
+            await _sql.ExecuteAsync(cn, "CREATE TABLE #map (ancien nvarchar(100) COLLATE DATABASE_DEFAULT PRIMARY KEY, nouveau nvarchar(100) COLLATE DATABASE_DEFAULT NOT NULL)",
+                null, tx, ct).ConfigureAwait(false);
             foreach (var (old, nouveau) in pairs)
             {
-                SqlParameter[] Ps() =>
-                    [SqlExecutor.P("@o", old), SqlExecutor.P("@n", nouveau), SqlExecutor.P("@d", debut.Date), SqlExecutor.P("@f", fin.Date)];
+                SqlParameter[] Ps() => [SqlExecutor.P("@o", old), SqlExecutor.P("@n", nouveau)];
                 var existing = await _sql.ScalarAsync(cn, $"SELECT COUNT(DISTINCT CG_Num) FROM {s}.F_COMPTEG WHERE CG_Num IN (@o, @n)",
                     Ps(), tx, ct).ConfigureAwait(false);
                 if (Convert.ToInt32(existing) != (old == nouveau ? 1 : 2))
                     throw new InvalidOperationException($"Compte « {old} » ou « {nouveau} » introuvable.");
-                foreach (var col in new[] { "CG_Num", "CG_NumCont" })
-                    n += await _sql.ExecuteAsync(cn,
-                        $"UPDATE {s}.F_ECRITUREC SET {col} = @n WHERE {col} = @o AND DATEADD(day, EC_Jour - 1, JM_Date) BETWEEN @d AND @f",
-                        Ps(), tx, ct).ConfigureAwait(false);
+                // A repeated old account keeps its first pair.
+                await _sql.ExecuteAsync(cn, "IF NOT EXISTS (SELECT 1 FROM #map WHERE ancien = @o) INSERT INTO #map VALUES (@o, @n)",
+                    Ps(), tx, ct).ConfigureAwait(false);
             }
-            return n;
+            return await _sql.ExecuteAsync(cn,
+                $@"UPDATE e SET CG_Num = ISNULL(m.nouveau, e.CG_Num), CG_NumCont = ISNULL(c.nouveau, e.CG_NumCont)
+                   FROM {s}.F_ECRITUREC e
+                   LEFT JOIN #map m ON m.ancien = e.CG_Num
+                   LEFT JOIN #map c ON c.ancien = e.CG_NumCont
+                   WHERE (m.ancien IS NOT NULL OR c.ancien IS NOT NULL)
+                     AND DATEADD(day, e.EC_Jour - 1, e.JM_Date) BETWEEN @d AND @f",
+                [SqlExecutor.P("@d", debut.Date), SqlExecutor.P("@f", fin.Date)], tx, ct).ConfigureAwait(false);
         }, ct);
 }
