@@ -128,14 +128,10 @@ public partial class DeconnecterUserViewModel : ViewModelBase
         IsBusy = true;
         try
         {
+            // The service skips bases that are neither Sage 100 nor Sage 100 archive, so other
+            // databases on the server keep their sessions.
             foreach (var db in TargetBases)
-            {
-                // Bases that are neither Sage 100 nor Sage 100 archive are skipped, so other
-                // databases on the server keep their sessions.
-                var c = await db.GetClassificationAsync();
-                if (!c.Sage100 && !c.ArchiveSage100) continue;
                 await Session.UserSessions.DisconnectAllAsync(db, IsSysAdmin);
-            }
         }
         catch (Exception ex) { Dialogs.Error($"Erreur : {ex.Message}", "BOSS"); }
         finally
