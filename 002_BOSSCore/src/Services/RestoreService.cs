@@ -144,11 +144,22 @@ public sealed partial class RestoreService
             }
         }
         // Une base existante du même nom est remplacée : les connexions de BOSS sont fermées et les
-        // autres sessions coupées, dans le lot de la restauration.
+        // autres sessions coupées, dans le lot de la restauration. Si la restauration échoue, la base
+        // est rendue à ses utilisateurs et l'erreur montrée reste celle de la restauration.
+        bool existed = await _sql.ScalarAsync("master", "SELECT DB_ID(@db)", [SqlExecutor.P("@db", name)], ct).ConfigureAwait(false) is int;
         _sql.ClearPool(name);
-        await BackupService.ExecuteWithStatsAsync(_sql,
-            $@"IF DB_ID(@db) IS NOT NULL ALTER DATABASE {Bracket(name)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
-               RESTORE DATABASE {Bracket(name)} FROM DISK = @file WITH {string.Join(", ", with)}", [.. parameters], progress, ct).ConfigureAwait(false);
+        try
+        {
+            await BackupService.ExecuteWithStatsAsync(_sql,
+                $@"IF DB_ID(@db) IS NOT NULL ALTER DATABASE {Bracket(name)} SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
+                   RESTORE DATABASE {Bracket(name)} FROM DISK = @file WITH {string.Join(", ", with)}", [.. parameters], progress, ct).ConfigureAwait(false);
+        }
+        catch when (existed)
+        {
+            try { await _sql.ExecuteAsync("master", $"ALTER DATABASE {Bracket(name)} SET MULTI_USER", null, CancellationToken.None).ConfigureAwait(false); }
+            catch { }
+            throw;
+        }
         progress?.Report(100);
 
         var db = new SageDatabase(_sql, name, name, "dbo");
