@@ -48,9 +48,10 @@ public sealed class UserSessionService
 
     private async Task EndAsync(SageDatabase db, UserSession s, bool force, bool isSysAdmin, CancellationToken ct)
     {
+        // Only while the session exists: a session shows one row per CB_Type and may already be ended.
         if (force && isSysAdmin && s.IsAlive)
             await _sql.ExecuteAsync("master",
-                "DECLARE @k nvarchar(40) = N'KILL ' + CAST(@s AS nvarchar(12)); EXEC (@k);",
+                "IF EXISTS (SELECT 1 FROM sys.dm_exec_sessions WHERE session_id = @s) BEGIN DECLARE @k nvarchar(40) = N'KILL ' + CAST(@s AS nvarchar(12)); EXEC (@k); END",
                 [SqlExecutor.P("@s", s.CbSession)], ct).ConfigureAwait(false);
         await _locks.PurgeSessionLocksAsync(db, s.CbSession, ct).ConfigureAwait(false);
         await _sql.ExecuteAsync(db.Name, $"DELETE FROM [{db.Schema.Replace("]", "]]")}].cbUserSession WHERE cbSession = @s",
