@@ -42,6 +42,10 @@ public class SageBatchRunnerTests
         var invalid = await new SageBatchRunner().RunAsync(batch);
         Assert.False(invalid.Started);
         Assert.Contains("Aucun fichier « AUTRE.mae »", invalid.Error);
+
+        var spc = await new SageBatchRunner().RunAsync(new SageBatch { DefinitionKey = "cpta.lettrage", Spc = true, SpcServer = null! });
+        Assert.False(spc.Started);
+        Assert.Contains("Le serveur SPC est obligatoire.", spc.Error);
     }
 
     [Fact]

@@ -97,5 +97,6 @@ public class SageCommandBuilderTests
         Assert.Contains("Le serveur SPC est obligatoire.", errors);
         Assert.Contains(errors, e => e.StartsWith("L'utilisateur est obligatoire en SPC"));
         Assert.Contains(errors, e => e.StartsWith("Cochez au moins une option"));
+        Assert.DoesNotContain(errors, e => e.Contains("non exploitable"));
     }
 }

@@ -78,7 +78,8 @@ public static class SageCommandBuilder
             SageParamKind.Enum => value,
 
             // Sage boolean: only 1 enables an option, 0 disables it.
-            SageParamKind.Boolean => (value == "1" || value == "true" || value == "True") ? "1" : null,
+            SageParamKind.Boolean => (value == "1" || value == "true" || value == "True") ? "1"
+                : (value == "0" || value == "false" || value == "False") ? "0" : null,
 
             _ => null
         };
@@ -108,14 +109,13 @@ public static class SageCommandBuilder
         // Joins every part with exactly one space and no leading space.
         void Add(string s) { if (sb.Length > 0) sb.Append(' '); sb.Append(s); }
 
-        // The SPC fields are dereferenced with !; Validate requires them to be filled in SPC mode
-        // before this is reached.
+        // An SPC field left null still builds its switch, so Validate's errors can show the line.
         if (batch.Spc)
         {
             // SPC mode: the files aren't on disk, so the site is designated by its address and login.
-            Add($"-server={QuoteIfNeeded(batch.SpcServer!)}");
-            Add($"-database={QuoteIfNeeded(batch.SpcDatabase!)}");
-            Add($"-company={QuoteIfNeeded(batch.SpcCompany!)}");
+            Add($"-server={QuoteIfNeeded(batch.SpcServer ?? "")}");
+            Add($"-database={QuoteIfNeeded(batch.SpcDatabase ?? "")}");
+            Add($"-company={QuoteIfNeeded(batch.SpcCompany ?? "")}");
         }
         else
         {
