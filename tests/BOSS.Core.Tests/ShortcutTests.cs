@@ -1,3 +1,4 @@
+using System.Text;
 using BOSS.Core.Models;
 using BOSS.Core.Services;
 
@@ -12,21 +13,24 @@ public class ShortcutTests
         var mae = Path.Combine(dir, "BIJOU.mae");
         var prh = Path.Combine(dir, "PAIE.prh");
         var txt = Path.Combine(dir, "AUTRE.gcm");
+        var ansi = Path.Combine(dir, "SOCIETE.imo");
         File.WriteAllText(mae, "[CBASE]\r\nServeurSQL=ANCIEN\r\nCreateur=x\r\n");
         File.WriteAllText(prh, "Provider=SQLOLEDB;Data Source=ANCIEN\r\n");
         File.WriteAllText(txt, "[CBASE]\r\n");
         File.WriteAllText(Path.Combine(dir, "notes.txt"), "ServeurSQL=ANCIEN");
+        File.WriteAllBytes(ansi, Encoding.Latin1.GetBytes("ServeurSQL=ANCIEN\r\nChemin=C:\\Société\r\n"));
 
         var service = new ShortcutMigrationService();
         var files = service.ListShortcuts(dir, recursive: false);
-        Assert.Equal([txt, mae, prh], files);
+        Assert.Equal([txt, mae, prh, ansi], files);
 
         var (updated, unchanged, failed) = service.Migrate(files.Append(Path.Combine(dir, "absent.mae")), "NOUVEAU");
-        Assert.Equal(2, updated);
+        Assert.Equal(3, updated);
         Assert.Equal(["AUTRE.gcm"], unchanged);
         Assert.StartsWith("absent.mae : ", Assert.Single(failed));
         Assert.Contains("ServeurSQL=NOUVEAU", File.ReadAllText(mae));
         Assert.Equal("Data Source=NOUVEAU", File.ReadAllLines(prh)[0]);
+        Assert.Equal("Chemin=C:\\Société", File.ReadAllLines(ansi, Encoding.Latin1)[1]);
     }
 
     [Fact]

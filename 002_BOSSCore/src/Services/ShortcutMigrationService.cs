@@ -14,6 +14,8 @@ public sealed class ShortcutMigrationService
     /// Rewritten files are saved without a byte-order mark.
     /// </summary>
     private static readonly UTF8Encoding Utf8NoBom = new(false);
+    /// <summary>Throws on bytes that are not UTF-8, telling a file saved in the Windows ANSI code page.</summary>
+    private static readonly UTF8Encoding Utf8Strict = new(false, true);
 
     public IReadOnlyList<string> ListShortcuts(string folder, bool recursive)
     {
@@ -34,7 +36,15 @@ public sealed class ShortcutMigrationService
             try
             {
                 bool isPrh = Path.GetExtension(file).Equals(".prh", StringComparison.OrdinalIgnoreCase);
-                var lines = File.ReadAllLines(file, Encoding.UTF8);
+                // A file that is not UTF-8 is read and written back in this machine's ANSI code page.
+                Encoding encoding = Utf8NoBom;
+                try { Utf8Strict.GetString(File.ReadAllBytes(file)); }
+                catch (DecoderFallbackException)
+                {
+                    Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                    encoding = Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage);
+                }
+                var lines = File.ReadAllLines(file, encoding);
                 bool changed = false;
                 for (int i = 0; i < lines.Length; i++)
                 {
@@ -54,7 +64,7 @@ public sealed class ShortcutMigrationService
                 if (!changed) { unchanged.Add(Path.GetFileName(file)); continue; }
                 // Lines are rejoined with this machine's newline and a trailing newline,
                 // regardless of the original endings.
-                File.WriteAllText(file, string.Join(Environment.NewLine, lines) + Environment.NewLine, Utf8NoBom);
+                File.WriteAllText(file, string.Join(Environment.NewLine, lines) + Environment.NewLine, encoding);
                 updated++;
             }
             catch (Exception ex) { failed.Add(Path.GetFileName(file) + " : " + ex.Message); }
