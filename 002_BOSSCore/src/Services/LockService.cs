@@ -82,10 +82,10 @@ public sealed class LockService
             """;
         var list = new List<RecordLock>();
         DataTable dt;
-        // Any failure, for example a lock table that is absent, gives an empty list instead of an
-        // error.
+        // A lock table that is absent gives an empty list instead of an error; any other failure
+        // reaches the caller.
         try { dt = await _sql.QueryAsync(db.Name, sql, ct: ct).ConfigureAwait(false); }
-        catch { return list; }
+        catch (SqlException e) when (e.Number == 208) { return list; }
         foreach (DataRow r in dt.Rows)
             list.Add(new RecordLock
             {

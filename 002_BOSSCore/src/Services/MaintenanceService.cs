@@ -44,7 +44,7 @@ public sealed class MaintenanceService
                 $"ALTER DATABASE {Bracket(dbName)} SET RECOVERY SIMPLE", null, ct).ConfigureAwait(false);
     }
 
-    /// <summary>Réduit le fichier log de la base (TRUNCATEONLY : libère l'espace en fin).</summary>
+    /// <summary>Réduit le fichier log de la base (TRUNCATEONLY : libère l'espace en fin), sans toucher aux fichiers de données.</summary>
     public async Task ReduceLogAsync(string dbName, CancellationToken ct = default)
     {
         // The recovery model is switched to SIMPLE before shrinking, as the class summary
@@ -53,7 +53,8 @@ public sealed class MaintenanceService
         // The trailing 0 is passed to ExecuteAsync, as for every long shrink, rebuild and offline
         // command in this class.
         await _sql.ExecuteAsync(dbName,
-            $"DBCC SHRINKDATABASE ({Bracket(dbName)}, 1, TRUNCATEONLY)", null, ct, 0).ConfigureAwait(false);
+            "DECLARE @log sysname = (SELECT TOP (1) name FROM sys.database_files WHERE type = 1); DBCC SHRINKFILE (@log, TRUNCATEONLY)",
+            null, ct, 0).ConfigureAwait(false);
     }
 
     /// <summary>Compacte la base entière quand son fichier a trop grossi.</summary>
@@ -473,6 +474,7 @@ public sealed class MaintenanceService
         journal.Add("Base passée hors ligne.");
 
         var deplaces = new List<FichierBase>();
+        var catalogues = new List<FichierBase>();
         try
         {
             foreach (var f in aFaire)
@@ -494,17 +496,31 @@ public sealed class MaintenanceService
             }
 
             // The catalogue is changed only once every file has moved; if one MODIFY FILE fails,
-            // the catch moves all files back while earlier catalogue entries may already point at
-            // the new names.
+            // the catch points the entries already changed back at the old names and moves all
+            // files back.
             foreach (var f in aFaire)
+            {
                 await _sql.ExecuteAsync("master",
                     $"ALTER DATABASE {Bracket(dbName)} MODIFY FILE " +
                     $"(NAME={Literal(f.Logique)}, FILENAME={Literal(f.CheminCible)})",
                     null, ct).ConfigureAwait(false);
+                catalogues.Add(f);
+            }
             journal.Add("Catalogue mis à jour.");
         }
         catch
         {
+            foreach (var f in catalogues)
+            {
+                try
+                {
+                    await _sql.ExecuteAsync("master",
+                        $"ALTER DATABASE {Bracket(dbName)} MODIFY FILE " +
+                        $"(NAME={Literal(f.Logique)}, FILENAME={Literal(f.CheminActuel)})",
+                        null, CancellationToken.None).ConfigureAwait(false);
+                }
+                catch { journal.Add($"ATTENTION : le catalogue de « {f.Logique} » n'a pas pu être remis sur « {f.CheminActuel} »."); }
+            }
             // Only files recorded in deplaces are moved back, so a file whose Move threw is never
             // touched; a failed move-back is logged and the loop carries on with the others.
             foreach (var f in deplaces)
@@ -523,12 +539,13 @@ public sealed class MaintenanceService
         }
         finally
         {
-            // This runs on success and on failure alike, so the database is never deliberately
-            // left offline; if SET ONLINE itself fails, that exception replaces any earlier one.
+            // This runs on success, failure and cancellation alike, without the caller's token, so
+            // the database is never deliberately left offline; if SET ONLINE itself fails, that
+            // exception replaces any earlier one.
             try
             {
                 await _sql.ExecuteAsync("master",
-                    $"ALTER DATABASE {Bracket(dbName)} SET ONLINE", null, ct, 0).ConfigureAwait(false);
+                    $"ALTER DATABASE {Bracket(dbName)} SET ONLINE", null, CancellationToken.None, 0).ConfigureAwait(false);
                 journal.Add("Base remise en ligne.");
             }
             catch (Exception e)
@@ -580,8 +597,8 @@ public sealed class MaintenanceService
         // One connection serves every update in this method.
         await using var cn = await _sql.OpenAsync(db.Name, ct).ConfigureAwait(false);
 
-        // Each helper call catches its own errors, so a missing table does not stop the remaining
-        // ones.
+        // Each helper call catches the error of a missing table, so it does not stop the remaining
+        // ones; any other error stops the method.
         foreach (var table in ColonnageColTables)
             await FreeFlagColumnsAsync(cn, db.Schema, table, ["D_Coche", "C_Coche"], ct).ConfigureAwait(false);
 
@@ -594,7 +611,7 @@ public sealed class MaintenanceService
                     $"UPDATE {Bracket(db.Schema)}.P_{table} SET [{prefixe}_{table}]=0 WHERE [{prefixe}_{table}]=4",
                     null, null, ct).ConfigureAwait(false);
             }
-            catch { /* table absente dans cette version de Sage */ }
+            catch (SqlException e) when (e.Number is 207 or 208) { /* table ou colonne absente dans cette version de Sage */ }
         }
 
         foreach (var (table, prefixes) in ColonnageNomColonneTables)
@@ -629,7 +646,7 @@ public sealed class MaintenanceService
                     null, null, ct).ConfigureAwait(false);
             }
         }
-        catch { /* table absente de cette base */ }
+        catch (SqlException e) when (e.Number == 208) { /* table absente de cette base */ }
     }
 
     /// <summary>La sauvegarde compressée n'est pas proposée par l'édition Express.</summary>

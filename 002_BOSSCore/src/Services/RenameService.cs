@@ -191,9 +191,9 @@ public sealed class RenameService
         }
         finally
         {
-            // Re-enabling runs even on cancellation or error so the tables are never left without
-            // triggers and constraint checks.
-            await ToggleTriggersAsync(cn, db.Schema, tables, enable: true, result, ct).ConfigureAwait(false);
+            // Re-enabling runs even on cancellation or error, without the caller's token, so the
+            // tables are never left without triggers and constraint checks.
+            await ToggleTriggersAsync(cn, db.Schema, tables, enable: true, result, CancellationToken.None).ConfigureAwait(false);
         }
         return result;
     }

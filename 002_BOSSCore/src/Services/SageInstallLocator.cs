@@ -226,9 +226,9 @@ public sealed class SageInstallLocator
     {
         System.Data.DataTable systable;
         // Any query failure, such as a missing table or no access, yields an empty list instead of
-        // an exception.
+        // an exception; a cancellation by the caller still cancels.
         try { systable = await sql.QueryAsync(dbName, "SELECT CB_Type FROM cbSystable", ct: ct).ConfigureAwait(false); }
-        catch { return Array.Empty<SageApp>(); }
+        catch when (!ct.IsCancellationRequested) { return Array.Empty<SageApp>(); }
 
         var types = systable.Rows.Cast<System.Data.DataRow>()
             .Select(r => r["CB_Type"]?.ToString()?.Trim() ?? "")

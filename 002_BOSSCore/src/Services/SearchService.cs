@@ -22,7 +22,7 @@ public sealed class SearchService
         // Text, date and approximate numeric types are always searched; SQL Server converts the
         // parameter per column, and a column where that conversion fails only throws inside the
         // per-column catch.
-        var types = new List<string> { "varchar", "nvarchar", "char", "nchar", "datetime", "smalldatetime", "datetime2", "numeric", "float", "real", "money" };
+        var types = new List<string> { "varchar", "nvarchar", "char", "nchar", "date", "datetime", "smalldatetime", "datetime2", "decimal", "numeric", "float", "real", "money" };
         if (int.TryParse(text, out _))
         {
             types.AddRange(new[] { "int", "bigint", "smallint" });

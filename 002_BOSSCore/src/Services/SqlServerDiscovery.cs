@@ -26,7 +26,7 @@ public static class SqlServerDiscovery
                     foreach (var row in GetNetworkInstances(ct))
                         set.Add(row);
                 }
-                catch { /* network enumeration unavailable — keep the local list */ }
+                catch when (!ct.IsCancellationRequested) { /* network enumeration unavailable — keep the local list */ }
             }
             return (IReadOnlyList<string>)set.ToList();
         }, ct).ConfigureAwait(false);
