@@ -307,12 +307,14 @@ namespace BOSS.App.ViewModels
                 // a tab.
                 var sep = Path.GetExtension(path).ToUpperInvariant() == ".CSV" ? ";" : "\t";
                 var cols = _table.Columns.Cast<DataColumn>().ToArray();
+                // A value holding the separator, a quote or a line break is quoted, its quotes doubled.
+                string Cell(string v) => v.IndexOfAny([sep[0], '"', '\r', '\n']) < 0 ? v : "\"" + v.Replace("\"", "\"\"") + "\"";
                 var sb = new StringBuilder();
-                sb.AppendLine(string.Join(sep, cols.Select(c => c.ColumnName)));
+                sb.AppendLine(string.Join(sep, cols.Select(c => Cell(c.ColumnName))));
                 // Rows come from the hex-converted table, so binary columns export as the same
                 // truncated hex text shown on screen.
                 foreach (DataRow r in _table.Rows)
-                    sb.AppendLine(string.Join(sep, cols.Select(c => r[c]?.ToString() ?? "")));
+                    sb.AppendLine(string.Join(sep, cols.Select(c => Cell(r[c]?.ToString() ?? ""))));
                 File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
                 Dialogs.Info("Exportation réussie.", "Succès");
             }
