@@ -302,21 +302,26 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var cls = await db.GetClassificationAsync();
+            bool article = await db.TableExistsAsync("F_ARTICLE"), tiers = await db.TableExistsAsync("F_COMPTET"),
+                compteG = await db.TableExistsAsync("F_COMPTEG"), taxe = await db.TableExistsAsync("F_TAXE"),
+                journaux = await db.TableExistsAsync("F_JOURNAUX"), analytique = await db.TableExistsAsync("F_COMPTEA");
+            // A base chosen meanwhile has its own run, whose results stand.
+            if (!ReferenceEquals(Session.SelectedDatabase, db)) return;
             Session.SelectedClassification = cls;
             TypeLabel = cls.Label;
             IsSage100Base = cls.Sage100 || cls.ArchiveSage100;
             // Ôter les verrous : réservé à l'administrateur Sage (rôle SA de la base) ou à l'admin SPC — pas un password.
             CanOterVerrous = (Session.IsSysAdmin || Session.IsSpc) && IsSage100Base;
-            HasArticle = await db.TableExistsAsync("F_ARTICLE");
-            HasTiers = await db.TableExistsAsync("F_COMPTET");
-            HasCompteG = await db.TableExistsAsync("F_COMPTEG");
-            HasTaxe = await db.TableExistsAsync("F_TAXE");
-            HasJournaux = await db.TableExistsAsync("F_JOURNAUX");
-            HasAnalytique = await db.TableExistsAsync("F_COMPTEA");
+            HasArticle = article;
+            HasTiers = tiers;
+            HasCompteG = compteG;
+            HasTaxe = taxe;
+            HasJournaux = journaux;
+            HasAnalytique = analytique;
         }
         catch
         {
-            TypeLabel = "Indéterminé";
+            if (ReferenceEquals(Session.SelectedDatabase, db)) TypeLabel = "Indéterminé";
         }
     }
 
@@ -504,9 +509,13 @@ public partial class MainViewModel : ObservableObject
             var n = await Session.Locks.PurgeAllLocksAsync(db);
             Dialogs.Info(n < 0 ? "Verrous ôtés" : $"Verrous ôtés ({n}).", "Ôter les verrous");
         }
-        catch (Exception)
+        catch (Microsoft.Data.SqlClient.SqlException ex) when (ex.Number == 4060)
         {
             Dialogs.Error("Vous n'avez pas les droits pour effectuer cette opération", "Ôter les verrous");
+        }
+        catch (Exception ex)
+        {
+            Dialogs.Error($"Ôter les verrous : erreur — {ex.Message}", "Ôter les verrous");
         }
     }
 
