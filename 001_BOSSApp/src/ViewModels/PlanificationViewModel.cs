@@ -67,7 +67,7 @@ public class PlanRowVM : ObservableObject
     /// checks never duplicate it.
     /// </summary>
     private bool Has(SageDatabaseType t) => Model.Types.Contains(t);
-    private void Set(SageDatabaseType t, bool on) { if (on) { if (!Model.Types.Contains(t)) Model.Types.Add(t); } else Model.Types.Remove(t); OnPropertyChanged(nameof(Set)); }
+    private void Set(SageDatabaseType t, bool on, [System.Runtime.CompilerServices.CallerMemberName] string? property = null) { if (on) { if (!Model.Types.Contains(t)) Model.Types.Add(t); } else Model.Types.Remove(t); OnPropertyChanged(property); }
 }
 
 public partial class PlanificationViewModel : ViewModelBase

@@ -69,8 +69,9 @@ public partial class RenommerAnalytiqueViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Fire-and-forget: a fast plan switch can start two loads, and the one that finishes last sets
-    /// Keys. Exceptions are caught inside LoadSectionsAsync, so the discarded task never faults.
+    /// Fire-and-forget: a fast plan switch can start two loads, and only the one for the plan still
+    /// selected sets Keys. Exceptions are caught inside LoadSectionsAsync, so the discarded task
+    /// never faults.
     /// </summary>
     partial void OnSelectedPlanChanged(AnalyticPlan? value) => _ = LoadSectionsAsync();
 
@@ -81,14 +82,15 @@ public partial class RenommerAnalytiqueViewModel : ViewModelBase
             Keys = Array.Empty<string>();
             return;
         }
+        var plan = SelectedPlan;
         try
         {
-            var secs = await Session.Analytics.ListSectionsAsync(_db, SelectedPlan.Number);
-            Keys = secs.Select(s => s.Code).ToList();
+            var secs = await Session.Analytics.ListSectionsAsync(_db, plan.Number);
+            if (plan == SelectedPlan) Keys = secs.Select(s => s.Code).ToList();
         }
         catch (Exception ex)
         {
-            Keys = Array.Empty<string>();
+            if (plan == SelectedPlan) Keys = Array.Empty<string>();
             Dialogs.Warn($"Chargement des sections impossible : {ex.Message}");
         }
     }

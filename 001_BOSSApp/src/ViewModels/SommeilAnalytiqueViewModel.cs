@@ -49,12 +49,14 @@ public partial class SommeilAnalytiqueViewModel : ViewModelBase
         // With no plan selected the suggestion list is emptied instead of keeping the previous
         // plan's codes.
         if (SelectedPlan == null) { Keys = Array.Empty<string>(); return; }
+        // A plan chosen meanwhile has its own load, whose sections stand.
+        var plan = SelectedPlan;
         try
         {
-            var secs = await Session.Analytics.ListSectionsAsync(_db, SelectedPlan.Number);
-            Keys = secs.Select(s => s.Code).ToList();
+            var secs = await Session.Analytics.ListSectionsAsync(_db, plan.Number);
+            if (plan == SelectedPlan) Keys = secs.Select(s => s.Code).ToList();
         }
-        catch (Exception ex) { Keys = Array.Empty<string>(); Dialogs.Warn("Chargement des sections impossible : " + ex.Message); }
+        catch (Exception ex) { if (plan == SelectedPlan) Keys = Array.Empty<string>(); Dialogs.Warn("Chargement des sections impossible : " + ex.Message); }
     }
 
     /// <summary>
