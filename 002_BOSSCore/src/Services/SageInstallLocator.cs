@@ -3,8 +3,6 @@ using BOSS.Core.Data;
 using BOSS.Core.Models;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
-using StandardPath = System.IO.Path;
-using SearchOption = System.IO.SearchOption;
 
 namespace BOSS.Core.Services;
 
@@ -46,7 +44,7 @@ public sealed class SageInstallLocator
             var path = key?.GetValue("Path") as string ?? key?.GetValue("InstallPath") as string;
             if (string.IsNullOrWhiteSpace(path)) continue;
 
-            var exe = StandardPath.Combine(path, info.ExeName);
+            var exe = Path.Combine(path, info.ExeName);
             if (File.Exists(exe)) return exe;
         }
         // Then the file-type association, before searching the disk.
@@ -63,7 +61,7 @@ public sealed class SageInstallLocator
         {
             if (!Directory.Exists(root)) continue;
 
-            var direct = StandardPath.Combine(root, info.ExeName);
+            var direct = Path.Combine(root, info.ExeName);
             if (File.Exists(direct)) return direct;
 
             // One level of subfolders only.
@@ -73,7 +71,7 @@ public sealed class SageInstallLocator
             catch { continue; }
             foreach (var dir in dirs)
             {
-                var exe = StandardPath.Combine(dir, info.ExeName);
+                var exe = Path.Combine(dir, info.ExeName);
                 if (File.Exists(exe)) return exe;
             }
         }
@@ -86,7 +84,7 @@ public sealed class SageInstallLocator
         {
             var root = Environment.GetFolderPath(special);
             // An empty result means the folder doesn't exist on this system and is left out.
-            if (root.Length > 0) yield return StandardPath.Combine(root, "Sage");
+            if (root.Length > 0) yield return Path.Combine(root, "Sage");
         }
     }
 
@@ -106,10 +104,10 @@ public sealed class SageInstallLocator
         var path = ExtractExecutablePath(commandLine);
         if (path is null) return null;
 
-        var dir = StandardPath.GetDirectoryName(path);
+        var dir = Path.GetDirectoryName(path);
         if (dir is null) return null;
 
-        var exe = StandardPath.Combine(dir, info.ExeName);
+        var exe = Path.Combine(dir, info.ExeName);
         return File.Exists(exe) ? exe : null;
     }
 
@@ -145,7 +143,7 @@ public sealed class SageInstallLocator
     {
         var roots = new List<string>();
         // Falls back to the usual public folder when PUBLIC is not set.
-        var publicDocs = StandardPath.Combine(Environment.GetEnvironmentVariable("PUBLIC") ?? @"C:\Users\Public", "Documents", "Sage");
+        var publicDocs = Path.Combine(Environment.GetEnvironmentVariable("PUBLIC") ?? @"C:\Users\Public", "Documents", "Sage");
         if (Directory.Exists(publicDocs)) roots.Add(publicDocs);
 
         return roots;
@@ -180,9 +178,9 @@ public sealed class SageInstallLocator
             try { lnks = migration.ListShortcuts(root, recursive: true); } catch { continue; }
             foreach (var lnk in lnks)
             {
-                var ext = StandardPath.GetExtension(lnk);
+                var ext = Path.GetExtension(lnk);
                 if (!LinkExtensions.Contains(ext, StringComparer.OrdinalIgnoreCase)) continue;
-                var key = Key(StandardPath.GetFileNameWithoutExtension(lnk), ext);
+                var key = Key(Path.GetFileNameWithoutExtension(lnk), ext);
                 if (!index.TryGetValue(key, out var list)) index[key] = list = new List<string>();
                 // The same path reached from two overlapping roots is kept once; order follows the
                 // roots.
