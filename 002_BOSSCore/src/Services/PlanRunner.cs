@@ -34,8 +34,8 @@ public sealed class PlanRunner
             log?.Report("  ! 7za.exe introuvable à côté de l'exe : sauvegardes non compressées (.bak).");
         if (doBackup)
         {   // le moteur BD (service) écrit le .bak ; l'utilisateur courant archive le .7z
-            FilePermissionService.GrantFullControl(_server.ServiceAccount, plan.BackupFolder!);
-            FilePermissionService.GrantFullControl(FilePermissionService.CurrentUserAccount, plan.BackupFolder!);
+            FilePermissionService.GrantFullControl(_server.ServiceAccount, plan.BackupFolder);
+            FilePermissionService.GrantFullControl(FilePermissionService.CurrentUserAccount, plan.BackupFolder);
         }
         // Every exit path, including cancellation or a failing backup, must reach the finally so
         // the folder permissions granted above are removed.
@@ -66,7 +66,7 @@ public sealed class PlanRunner
 
             if (doBackup)
             {
-                var opts = new BackupOptions { Folder = plan.BackupFolder!, SevenZip = plan.Compress, RetentionDays = plan.RetentionDays, ToolsDirectory = AppContext.BaseDirectory };
+                var opts = new BackupOptions { Folder = plan.BackupFolder, SevenZip = plan.Compress, RetentionDays = plan.RetentionDays, ToolsDirectory = AppContext.BaseDirectory };
                 await _backup.BackupAsync(db, opts, null, ct).ConfigureAwait(false);
             }
         }
@@ -75,8 +75,8 @@ public sealed class PlanRunner
         {
             if (doBackup)
             {
-                FilePermissionService.RevokeFullControl(_server.ServiceAccount, plan.BackupFolder!);
-                FilePermissionService.RevokeFullControl(FilePermissionService.CurrentUserAccount, plan.BackupFolder!);
+                FilePermissionService.RevokeFullControl(_server.ServiceAccount, plan.BackupFolder);
+                FilePermissionService.RevokeFullControl(FilePermissionService.CurrentUserAccount, plan.BackupFolder);
             }
         }
         log?.Report($"Plan « {plan.Name} » terminé.");

@@ -126,7 +126,7 @@ public static class SageCommandBuilder
         }
 
         if (!string.IsNullOrWhiteSpace(batch.User))
-            Add($"-u={QuoteIfNeeded(batch.User!)}");
+            Add($"-u={QuoteIfNeeded(batch.User)}");
 
         if (batch.UsePassword)
         {
@@ -155,12 +155,12 @@ public static class SageCommandBuilder
                 Add("-optBq");
                 // Only passed when filled in.
                 if (!string.IsNullOrWhiteSpace(batch.SpcCrmId))
-                    Add($"-crmId={QuoteIfNeeded(batch.SpcCrmId!)}");
+                    Add($"-crmId={QuoteIfNeeded(batch.SpcCrmId)}");
             }
 
             // The bank path is only sent when this definition actually has a Protocole parameter.
             if (def.Parameters.Any(p => p.Name == "Protocole") && !string.IsNullOrWhiteSpace(batch.SpcBankPath))
-                Add($"-compath={QuoteIfNeeded(batch.SpcBankPath!)}");
+                Add($"-compath={QuoteIfNeeded(batch.SpcBankPath)}");
         }
 
         // The action is always wrapped in double quotes because its single-quoted values may
@@ -219,8 +219,6 @@ public static class SageCommandBuilder
         }
         else
         {
-            var appInfo = SageAppInfo.For(def.App);
-
             if (string.IsNullOrWhiteSpace(batch.Database))
                 errors.Add("La base de données est obligatoire.");
 
@@ -232,14 +230,14 @@ public static class SageCommandBuilder
             // Link-file lookups are skipped when an earlier error exists, since an empty AppFile
             // would only restate a missing base or folder.
             if (errors.Count == 0 && string.IsNullOrWhiteSpace(files.AppFile))
-                errors.Add($"Aucun fichier « {batch.Database}{appInfo.Extension} » sous « {batch.SageFilesRoot} » " +
+                errors.Add($"Aucun fichier « {batch.Database}{app.Extension} » sous « {batch.SageFilesRoot} » " +
                            "(ni dans ses sous-dossiers). Vérifiez le dossier, ou générez le raccourci depuis " +
                            "Administrateur ▸ Maintenance des bases.");
 
-            if (errors.Count == 0 && appInfo.NeedsCompanionMae && string.IsNullOrWhiteSpace(files.CompanyFile))
+            if (errors.Count == 0 && app.NeedsCompanionMae && string.IsNullOrWhiteSpace(files.CompanyFile))
                 // These applications need the base's .mae in addition to their own file.
                 errors.Add($"Aucun fichier comptable « {batch.Database}.mae » sous « {batch.SageFilesRoot} ». " +
-                           $"{appInfo.Label} en a besoin en plus de son propre fichier {appInfo.Extension}.");
+                           $"{app.Label} en a besoin en plus de son propre fichier {app.Extension}.");
         }
 
         // Only Boolean parameters whose stored value is exactly "1" count as a checked option.
