@@ -1,6 +1,6 @@
 namespace BOSS.Core.Models;
 
-/// <summary>Discriminator for navigation targets.</summary>
+/// <summary>Application cliente Sage 100.</summary>
 public enum SageApp
 {
     /// <summary>

@@ -132,8 +132,8 @@ public sealed class AnalyticSectionService
             new[] { SqlExecutor.P("@s", db.Schema) }, ct: ct);
 
         // Plans used by the code-only tables of documents and fixed assets.
-        long chpAnalDoc = await ReadPlanParamAsync(cn, db.Schema, "P_PARAMETRECIAL", "P_ChpAnalDoc", ct);
-        long immoPlan = await ReadPlanParamAsync(cn, db.Schema, "P_PARAMETREIMMO", "P_ChpAnalImmo", ct);
+        int docPlan = await ReadPlanParamAsync(cn, db.Schema, "P_PARAMETRECIAL", "P_ChpAnalDoc", ct);
+        int immoPlan = await ReadPlanParamAsync(cn, db.Schema, "P_PARAMETREIMMO", "P_ChpAnalImmo", ct);
 
         var targets = new List<(string table, bool planAware)>();
         foreach (DataRow row in cols.Rows)
@@ -147,7 +147,7 @@ public sealed class AnalyticSectionService
             {
                 // A code-only document table is renamed only when P_ChpAnalDoc names the selected
                 // plan; otherwise it is silently left out, not added to Skipped.
-                if (plan == chpAnalDoc) targets.Add((tbl, false));
+                if (plan == docPlan) targets.Add((tbl, false));
             }
             else if (ImmoInline.Contains(tbl, StringComparer.OrdinalIgnoreCase))
             {
@@ -178,10 +178,10 @@ public sealed class AnalyticSectionService
             // With fusion off, mappings whose new code already exists in the plan are deleted from
             // #amap and reported as Rejected, so no later table sees them; every other mapping
             // still proceeds.
-            var fus = await _sql.QueryAsync(cn, $@"DELETE m OUTPUT deleted.ancien, deleted.nouveau FROM #amap m
+            var rejected = await _sql.QueryAsync(cn, $@"DELETE m OUTPUT deleted.ancien, deleted.nouveau FROM #amap m
                    WHERE EXISTS (SELECT 1 FROM [{db.Schema}].F_COMPTEA a WHERE a.N_Analytique=@p AND a.CA_Num = m.nouveau);",
                 new[] { SqlExecutor.P("@p", plan) }, ct: ct);
-            foreach (DataRow r in fus.Rows)
+            foreach (DataRow r in rejected.Rows)
                 result.Rejected.Add($"{r["ancien"]} → {r["nouveau"]} : la section existe déjà dans ce plan");
         }
 
@@ -201,21 +201,21 @@ public sealed class AnalyticSectionService
                 ct.ThrowIfCancellationRequested();
                 // Code-only tables get no plan filter: they were kept only when their single plan
                 // equals the selected plan, so every matching CA_Num in them belongs to it.
-                string tx = planAware ? "WHERE t.N_Analytique = @p" : "";
+                string planFilter = planAware ? "WHERE t.N_Analytique = @p" : "";
                 try
                 {
                     long rows;
                     if (dryRun)
                     {
-                        object? cD = await _sql.ScalarAsync(cn, $@"SELECT COUNT(*) FROM [{db.Schema}].[{table}] t INNER JOIN #amap m ON t.CA_Num = m.ancien {tx}",
+                        object? count = await _sql.ScalarAsync(cn, $@"SELECT COUNT(*) FROM [{db.Schema}].[{table}] t INNER JOIN #amap m ON t.CA_Num = m.ancien {planFilter}",
                             new[] { SqlExecutor.P("@p", plan) }, ct: ct);
                         // COUNT(*) always returns one row; the null check only covers a missing
                         // scalar.
-                        rows = cD == null ? 0 : Convert.ToInt64(cD);
+                        rows = count == null ? 0 : Convert.ToInt64(count);
                     }
                     else
                     {
-                        rows = await _sql.ExecuteAsync(cn, $@"UPDATE t SET t.CA_Num = m.nouveau FROM [{db.Schema}].[{table}] t INNER JOIN #amap m ON t.CA_Num = m.ancien {tx}",
+                        rows = await _sql.ExecuteAsync(cn, $@"UPDATE t SET t.CA_Num = m.nouveau FROM [{db.Schema}].[{table}] t INNER JOIN #amap m ON t.CA_Num = m.ancien {planFilter}",
                             new[] { SqlExecutor.P("@p", plan) }, ct: ct);
                     }
                     result.Impacts.Add(new AnalyticTableImpact(table, planAware, rows));

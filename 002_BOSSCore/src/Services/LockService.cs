@@ -154,7 +154,7 @@ public sealed class LockService
             catch { /* table absent on this install */ }
     }
 
-    // -- Выбор записи -------------------------------------------------------
+    // -- Choix de la fiche -------------------------------------------------------
 
     public async Task<List<LockCandidate>> SearchCandidatesAsync(
         SageDatabase db, LockTarget target, string code, CancellationToken ct = default)

@@ -334,12 +334,12 @@ public sealed class MaintenanceService
     {
         var journal = new List<string>();
 
-        var t = await _sql.QueryAsync("master",
+        var fichiersCatalogue = await _sql.QueryAsync("master",
             "SELECT name, type_desc, physical_name FROM sys.master_files WHERE database_id = DB_ID(@n)",
             [SqlExecutor.P("@n", dbName)], ct).ConfigureAwait(false);
 
         var fichiers = new List<FichierBase>();
-        foreach (DataRow row in t.Rows)
+        foreach (DataRow row in fichiersCatalogue.Rows)
         {
             var logique = row["name"]?.ToString() ?? "";
             var type = row["type_desc"]?.ToString()?.Trim().ToUpperInvariant() ?? "";
@@ -387,7 +387,7 @@ public sealed class MaintenanceService
         }
 
         // Comparés après GetFullPath, comme les chemins des fichiers de la base.
-        var t2 = await _sql.QueryAsync("master",
+        var fichiersAutresBases = await _sql.QueryAsync("master",
             "SELECT DB_NAME(database_id) AS base, physical_name FROM sys.master_files " +
             "WHERE database_id > 4 AND DB_NAME(database_id) <> @n",
             [SqlExecutor.P("@n", dbName)], ct).ConfigureAwait(false);
@@ -395,7 +395,7 @@ public sealed class MaintenanceService
         // Keys are full paths without a trailing separator, compared case-insensitively, matching
         // how ARenommer compares paths.
         var autresBases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (DataRow row in t2.Rows)
+        foreach (DataRow row in fichiersAutresBases.Rows)
         {
             var c = row["physical_name"]?.ToString() ?? "";
             if (c.Length == 0) continue;
@@ -622,7 +622,7 @@ public sealed class MaintenanceService
     /// Remet à zéro tout drapeau à 4 sur les colonnes dont le nom commence par l'un des
     /// préfixes.
     /// </summary>
-    private async Task FreeFlagColumnsAsync(Microsoft.Data.SqlClient.SqlConnection cn, string schema,
+    private async Task FreeFlagColumnsAsync(SqlConnection cn, string schema,
         string table, string[] prefixes, CancellationToken ct)
     {
         try
@@ -633,7 +633,7 @@ public sealed class MaintenanceService
                 "SELECT name FROM sys.columns WHERE object_id = OBJECT_ID(@t)",
                 [SqlExecutor.P("@t", $"[{schema}].{table}")], null, ct).ConfigureAwait(false);
 
-            foreach (System.Data.DataRow row in colonnes.Rows)
+            foreach (DataRow row in colonnes.Rows)
             {
                 var col = (string)row["name"];
                 // Prefixes match case-insensitively on the start of the column name, so CR_Numero

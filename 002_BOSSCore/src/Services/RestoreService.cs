@@ -2,6 +2,7 @@ using System.Data;
 using System.Text.RegularExpressions;
 using BOSS.Core.Data;
 using BOSS.Core.Models;
+using Microsoft.Data.SqlClient;
 
 namespace BOSS.Core.Services;
 
@@ -131,7 +132,7 @@ public sealed partial class RestoreService
         var header = await _sql.QueryAsync("master", "RESTORE HEADERONLY FROM DISK = @f", [SqlExecutor.P("@f", bak)], ct).ConfigureAwait(false);
         string original = header.Rows.Count > 0 ? header.Rows[0]["DatabaseName"]?.ToString() ?? name : name;
 
-        var parameters = new List<Microsoft.Data.SqlClient.SqlParameter> { SqlExecutor.P("@file", bak), SqlExecutor.P("@db", name) };
+        var parameters = new List<SqlParameter> { SqlExecutor.P("@file", bak), SqlExecutor.P("@db", name) };
         var with = new List<string> { "REPLACE", "STATS = 5" };
         if (!options.IdenticalPaths)
         {

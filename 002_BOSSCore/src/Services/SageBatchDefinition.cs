@@ -81,7 +81,7 @@ public sealed class SageBatchDefinition
     };
 
     /// <summary>
-    /// DefaultValue "Aucun" must match the Value of a choice in both lists, which it does in each.
+    /// DefaultValue "Aucun" must match the Token of a choice in both lists, which it does in each.
     /// </summary>
     private static SageBatchParam Protocole(SageEnumChoice[] choices) => new()
     {
