@@ -54,7 +54,7 @@ public sealed partial class ClotureViewModel : ViewModelBase
 
     /// <summary>
     /// Only TraitementDecloture resets SupprimerLettrage; switching to specific-journal mode leaves
-    /// it set, and Declaturer blocks that case.
+    /// it set, and Decloturer blocks that case.
     /// </summary>
     partial void OnTraitementDeclotureChanged(bool value)
     {
@@ -144,7 +144,7 @@ public sealed partial class ClotureViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private async Task Declaturer()
+    private async Task Decloturer()
     {
         if (SelectedExercice == null) { Dialogs.Info("Sélectionnez un exercice."); return; }
         var journaux = JournauxSelectionnes;

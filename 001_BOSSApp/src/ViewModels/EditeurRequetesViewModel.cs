@@ -24,7 +24,7 @@ namespace BOSS.App.ViewModels
 
         /// <summary>Mots-clés T-SQL nommés (la complétion expose aussi les fonctions intégrées).</summary>
         public static readonly string[] Keywords = (
-            (IEnumerable<string>)new[]
+            new[]
             {
                 "SELECT","FROM","WHERE","GROUP","BY","HAVING","ORDER","ASC","DESC","TOP","DISTINCT",
                 "AS","WITH","INSERT","INTO","VALUES","UPDATE","SET","DELETE","TRUNCATE","MERGE","OUTPUT",

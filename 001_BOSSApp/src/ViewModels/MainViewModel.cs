@@ -392,7 +392,7 @@ public partial class MainViewModel : ObservableObject
                 if (RequireBase() is { } raidb) await ShowAsync(new RenommerAnalytiqueViewModel(raidb));
                 break;
             case "sommeilanalytique":
-                if (RequireBase() is { } said) await ShowAsync(new SommeilAnalytiqueViewModel(said));
+                if (RequireBase() is { } sadb) await ShowAsync(new SommeilAnalytiqueViewModel(sadb));
                 break;
             case "editeurrequetes":
                 if (RequireBase() is { } qdb) await ShowAsync(new EditeurRequetesViewModel(qdb));

@@ -108,7 +108,7 @@ public partial class ModeleReglementViewModel : ViewModelBase
     }
 }
 
-public partial class PairRow : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public partial class PairRow : ObservableObject
 {
     [ObservableProperty] private string _first = "";
     [ObservableProperty] private string _second = "";

@@ -79,7 +79,7 @@ public partial class PlanificationViewModel : ViewModelBase
 
     public ObservableCollection<PlanRowVM> Plans { get; } = new();
     [ObservableProperty] private PlanRowVM? _selectedPlan;
-    [ObservableProperty] private string _scheduleTime = "22:00";
+    [ObservableProperty] private string _scheduleTime = DefaultScheduleTime;
     [ObservableProperty] private string _log = "";
 
     public PlanificationViewModel()
@@ -99,7 +99,7 @@ public partial class PlanificationViewModel : ViewModelBase
         var t = value?.ScheduledTime;
         // Falls back to the default when the newly selected plan has no time, or when the
         // selection is cleared.
-        ScheduleTime = string.IsNullOrEmpty(t) ? DefaultScheduleTime : t!;
+        ScheduleTime = string.IsNullOrEmpty(t) ? DefaultScheduleTime : t;
     }
 
     [RelayCommand]
@@ -129,14 +129,14 @@ public partial class PlanificationViewModel : ViewModelBase
         // scheduling.
         var plans = Plans.Select(p => p.Model).ToList();
         PlanStore.Save(plans);
-        BOSS.App.Infrastructure.Dialogs.Info("Plans enregistrés.", "Planification");
+        Dialogs.Info("Plans enregistrés.", "Planification");
     }
 
     [RelayCommand]
     private void BrowseFolder()
     {
         if (SelectedPlan == null) return;
-        var f = BOSS.App.Infrastructure.Dialogs.PickFolder("Dossier de sauvegarde du plan");
+        var f = Dialogs.PickFolder("Dossier de sauvegarde du plan");
         if (f != null) SelectedPlan.BackupFolder = f;
     }
 
@@ -167,17 +167,17 @@ public partial class PlanificationViewModel : ViewModelBase
         // hh:mm part is kept below, so that example would be stored as "02:00".
         if (!TimeSpan.TryParse(ScheduleTime, out var time))
         {
-            BOSS.App.Infrastructure.Dialogs.Warn("Heure invalide (format HH:mm).", "BOSS");
+            Dialogs.Warn("Heure invalide (format HH:mm).", "BOSS");
             return;
         }
         // Demande le compte Windows qui exécutera la tâche — la tâche tourne sous ce compte,
         // ce qui permet d'exécuter correctement (accès aux sauvegardes, partages réseau, SQL).
-        var creds = BOSS.App.Infrastructure.Dialogs.AskCredentials(BOSS.Core.Services.ScheduledTaskService.CurrentUser);
+        var creds = Dialogs.AskCredentials(ScheduledTaskService.CurrentUser);
         if (creds == null) return;
         var (user, password) = creds.Value;
         if (string.IsNullOrWhiteSpace(user) || password.Length == 0)
         {
-            BOSS.App.Infrastructure.Dialogs.Warn("Le compte et le mot de passe sont requis pour créer la tâche.", "Planification");
+            Dialogs.Warn("Le compte et le mot de passe sont requis pour créer la tâche.", "Planification");
             return;
         }
         // sauvegarde des plans d'abord
@@ -198,7 +198,7 @@ public partial class PlanificationViewModel : ViewModelBase
                 SelectedPlan.ScheduledTime = time.ToString(@"hh\:mm");
                 PlanStore.Save(Plans.Select(p => p.Model).ToList());
                 Log = "";
-                BOSS.App.Infrastructure.Dialogs.Info(
+                Dialogs.Info(
                     $"Tâche planifiée créée : « {ScheduledTaskService.TaskName(SelectedPlan.Name)} » à {SelectedPlan.ScheduledTime}, tous les jours, sous le compte {user}.",
                     "Planification");
             }
@@ -210,7 +210,7 @@ public partial class PlanificationViewModel : ViewModelBase
                     + Environment.NewLine + Environment.NewLine
                     + "Commande équivalente (invite administrateur, remplacez le mot de passe) :" + Environment.NewLine
                     + ScheduledTaskService.ManualCommand(exe, SelectedPlan.Name, time, user);
-                BOSS.App.Infrastructure.Dialogs.Warn("Création de la tâche impossible. Détails dans le journal ci-dessous.", "Planification");
+                Dialogs.Warn("Création de la tâche impossible. Détails dans le journal ci-dessous.", "Planification");
             }
         }
         finally { IsBusy = false; }
@@ -230,9 +230,9 @@ public partial class PlanificationViewModel : ViewModelBase
                 // plan keeps its time.
                 SelectedPlan.ScheduledTime = null;
                 PlanStore.Save(Plans.Select(p => p.Model).ToList());
-                BOSS.App.Infrastructure.Dialogs.Info("Tâche planifiée supprimée.", "Planification");
+                Dialogs.Info("Tâche planifiée supprimée.", "Planification");
             }
-            else BOSS.App.Infrastructure.Dialogs.Warn("Suppression impossible : " + detail, "Planification");
+            else Dialogs.Warn("Suppression impossible : " + detail, "Planification");
         }
         finally { IsBusy = false; }
     }

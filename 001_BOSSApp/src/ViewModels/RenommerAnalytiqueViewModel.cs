@@ -18,7 +18,7 @@ namespace BOSS.App.ViewModels;
 /// </summary>
 public partial class RenommerAnalytiqueViewModel : ViewModelBase
 {
-    private static Infrastructure.AppSession Session => Infrastructure.AppSession.Current;
+    private static AppSession Session => AppSession.Current;
 
     private readonly SageDatabase _db;
 

@@ -179,7 +179,7 @@ public partial class SageParamRowVM : ObservableObject
         // Parsing follows the current culture's DateTime.TryParse rules, while the setter writes
         // yyyy-MM-dd. Empty or unparsable text reads as null.
         get => DateTime.TryParse(Value, out var d) ? d : null;
-        set => Value = value?.ToString("yyyy-MM-dd") ?? "";
+        set => Value = value?.ToString(SageCommandBuilder.DateStorageFormat) ?? "";
     }
 
     /// <summary>
