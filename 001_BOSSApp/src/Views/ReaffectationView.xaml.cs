@@ -9,7 +9,6 @@ public partial class ReaffectationView : UserControl
 {
     public ReaffectationView()
     {
-        // InitializeComponent loads the XAML layout; without it the view renders empty.
         InitializeComponent();
     }
 }

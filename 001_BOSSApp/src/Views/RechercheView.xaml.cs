@@ -9,7 +9,6 @@ public partial class RechercheView : UserControl
 {
     public RechercheView()
     {
-        // InitializeComponent loads the XAML layout; without it bindings and elements never exist.
         InitializeComponent();
     }
 }
