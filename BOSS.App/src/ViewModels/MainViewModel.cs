@@ -213,7 +213,7 @@ public partial class MainViewModel : ObservableObject
         {
             var cheminLocal = await BOSS.Core.Licensing.MiseAJourVerificateur.TelechargerAsync(_urlMiseAJour, "Installeur_CymeDorBOSS.exe");
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = cheminLocal, UseShellExecute = true });
-            System.Windows.Application.Current.Shutdown();
+            Application.Current.Shutdown();
         }
         catch (Exception ex)
         {

@@ -66,7 +66,7 @@ public partial class ModeleReglementViewModel : ViewModelBase
         if (path == null) return;
         try
         {
-            var lines = System.IO.File.ReadAllLines(path, System.Text.Encoding.Default);
+            var lines = File.ReadAllLines(path, System.Text.Encoding.Default);
             for (int i = 1; i < lines.Length; i++)
             {
                 var p = lines[i].Split(';');

@@ -60,7 +60,7 @@ public static class MiseAJourVerificateur
                 return new ResultatVerificationMiseAJour(false, null, null);
             }
 
-            bool nouvelle = versionDistante! > versionLocale;
+            bool nouvelle = versionDistante > versionLocale;
             return new ResultatVerificationMiseAJour(nouvelle, versionDistanteStr, urlDistante);
         }
         catch (Exception ex)
@@ -76,14 +76,14 @@ public static class MiseAJourVerificateur
     public static async Task<string> TelechargerAsync(string url, string nomFichier)
     {
         // Nom unique dans %TEMP%
-        string nomUnique = System.IO.Path.GetFileNameWithoutExtension(nomFichier)
+        string nomUnique = Path.GetFileNameWithoutExtension(nomFichier)
             + "_" + Guid.NewGuid().ToString("N")[..8]
-            + System.IO.Path.GetExtension(nomFichier);
-        string cheminTemp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), nomUnique);
+            + Path.GetExtension(nomFichier);
+        string cheminTemp = Path.Combine(Path.GetTempPath(), nomUnique);
 
         using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         byte[] donnees = await client.GetByteArrayAsync(url);
-        await System.IO.File.WriteAllBytesAsync(cheminTemp, donnees);
+        await File.WriteAllBytesAsync(cheminTemp, donnees);
 
         return cheminTemp;
     }
